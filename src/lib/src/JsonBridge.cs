@@ -148,7 +148,7 @@ namespace valvivex
 				FieldElement tableField = Array.Find(m_Root.fields, field => field.name == tableName);
 				if (tableField == null)
 				{
-				    if (onError != null) onError("Failed to find table for " + tableName);
+				    if (onError != null && tableName != "root") onError("Failed to find table for " + tableName); // the root values have no table
 					return value;
 				}
 
@@ -439,6 +439,28 @@ namespace valvivex
 								rowJson = File.ReadAllText(path);
 								if(string.IsNullOrEmpty(rowJson)) throw new Exception("File not found: " + path);
 								bool isYaml = path.EndsWith(".yml");
+								if (isYaml)
+								{
+								    try
+								    {
+								        rowJson = JsonSerializer(YamlDeserializer(rowJson));
+								    }
+								    catch (Exception ee)
+								    {
+								        // Some yaml files include "- serialize: properties" at end, try and load json instead
+								        var altPath = Path.Combine(dir, Path.GetFileNameWithoutExtension(path) + ".json");
+								        if (File.Exists(altPath))
+								        {
+								            if (onWarn != null) onWarn($"Failed to parse {path}, will try .json now. {ee}");
+								            rowJson = File.ReadAllText(altPath);
+								            isYaml = false;
+								        }
+								        else
+								        {
+								            throw ee;
+								        }
+								    }
+								}
 								
 								value = ValvivexJson.Deserialize(rowJson, rowType,true);
 								if(value is IDictionary)
@@ -449,39 +471,7 @@ namespace valvivex
 
 								if (extensionsField != null)
 								{
-								    if (isYaml)
-								    {
-								        try
-								        {
-								            ExtractExtensions(extensionsField, value, ref rowJson, YamlSerializer, YamlDeserializer);
-								        }
-								        catch (Exception ee)
-								        {
-								            // Some yaml files include "- serialize: properties" at end, try and load json instead
-								            var altPath = Path.Combine(dir, Path.GetFileNameWithoutExtension(path) + ".json");
-								            if (File.Exists(altPath))
-								            {
-								                if (onWarn != null) onWarn($"Failed to parse {path}, will try .json now. {ee}");
-								                rowJson = File.ReadAllText(altPath);
-								                isYaml = false;
-								            }
-								            else
-								            {
-								                throw ee;
-								            }
-								        }
-								    }
-								    if(!isYaml) {    
-                                        // Always run this for json before checking for !isYaml
-                                        ExtractExtensions(extensionsField, value, ref rowJson, JsonSerializer, JsonDeserializer);
-                                    }
-								}
-								
-								if(isYaml)
-								{
-									var deserializer = new Deserializer();
-									value = deserializer.Deserialize(new StringReader(rowJson),typeof(Dictionary<string, object>));
-									rowJson = JsonWriter.Serialize(value);
+                                    ExtractExtensions(extensionsField, value, ref rowJson, JsonSerializer, JsonDeserializer);
 								}
 																
 								object primaryKey = primaryKeyField.GetValue (value);
