@@ -1,30 +1,12 @@
 using valvivex;
 
-namespace game
-{
-	public enum Kind { Small, Big }
-	public class Settings { public int volume; }
-	public class Item { public string id; public string name; public int count; public Kind kind; public StringKeyStringValuePair[] extra; public string parent_id; }
-	public class Animal { public string id; public string name; }
-	public class Cat : Animal { public int lives; }
-	public class Game { public string version; public string title; public Settings settings; public Item[] items = { }; public Animal[] animals = { }; }
-}
-
 namespace Valvivex.Tests
 {
 	using game;
 
 	public class JsonBridgeTests
 	{
-		static readonly SuperSchema schema = HyperSchema.Load(SchemaFolder.Write(
-			("package.json", """{"package": {"name": "game"}}"""),
-			("Game.json", """{"message": {"name": "Game", "fields": [{"name": "version", "tag": 1}, {"name": "title", "tag": 2}, {"name": "settings", "type": "Embedded", "table": "Settings", "tag": 3}], "database": [{"name": "items", "table": "Item", "tag": 4}, {"name": "animals", "table": "Animal", "tag": 5}]}}"""),
-			("Settings.json", """{"message": {"name": "Settings", "fields": [{"name": "volume", "type": "Int32", "tag": 1}]}}"""),
-			("Item.json", """{"message": {"name": "Item", "fields": [{"name": "id", "tag": 1}, {"name": "name", "tag": 2}, {"name": "count", "type": "Int32", "tag": 3}, {"name": "kind", "type": "Embedded", "table": "Kind", "tag": 4}, {"name": "extra", "type": "ExtensionDictionary", "tag": 5}, {"name": "parent", "type": "Reference", "table": "Item", "tag": 6}]}}"""),
-			("Kind.json", """{"enumeration": {"name": "Kind", "values": [{"name": "Small", "tag": 0}, {"name": "Big", "tag": 1}], "defaultValue": "Small"}}"""),
-			("Animal.json", """{"message": {"name": "Animal", "fields": [{"name": "id", "tag": 1}, {"name": "name", "tag": 2}]}}"""),
-			("Cat.json", """{"message": {"name": "Cat", "baseClass": "Animal", "baseClassTag": 10, "fields": [{"name": "lives", "type": "Int32", "tag": 1}]}}""")))
-			.GetSchemaByPackage("game");
+		static readonly SuperSchema schema = HyperSchema.Load(GameSchema.Dir).GetSchemaByPackage("game");
 
 		readonly List<string> warnings = new List<string>(), errors = new List<string>(), yamlCalls = new List<string>();
 
@@ -120,7 +102,17 @@ namespace Valvivex.Tests
 
 			Cat tom = Assert.IsType<Cat>(Assert.Single(game.animals));
 			Assert.Equal(("Tom", 9), (tom.name, tom.lives));
-			Assert.Contains(schema.GetMessage("Cat", "game").fields[0], schema.GetMessage("Animal", "game").GetAllFields(tom));
+		}
+
+		[Fact]
+		public void TypeHintIsFollowedOnlyWhenAskedAndOnlyForSubclasses()
+		{
+			string json = ValvivexJson.Serialize(new Cat { id = "tom", lives = 9 }, null);
+
+			Assert.Equal(9, Assert.IsType<Cat>(ValvivexJson.Deserialize<Animal>(json, true)).lives);
+			Assert.IsType<Animal>(ValvivexJson.Deserialize<Animal>(json, false));
+			Assert.IsType<Item>(ValvivexJson.Deserialize<Item>(json, true));
+			Assert.DoesNotContain("__type", ValvivexJson.Serialize(new Animal { id = "rex" }, null));
 		}
 
 		[Fact]

@@ -12,7 +12,7 @@ namespace valvivex
 	/// </summary>
 	public static class ValvivexJson
 	{
-		public const string TYPE_HINT = "__type";
+		private const string TYPE_HINT = "__type";
 
 		public static string Serialize(object value, JsonWriterSettings settings)
 		{
