@@ -7,7 +7,7 @@ namespace game
 	public class Item { public string id; public string name; public int count; public Kind kind; public StringKeyStringValuePair[] extra = { }; public string parent_id; }
 	public class Animal { public string id; public string name; }
 	public class Cat : Animal { public int lives; }
-	public class Game { public string version; public string title; public Settings settings; public Item[] items = { }; public Animal[] animals = { }; }
+	public class Game { public string version; public string title; public Settings settings; public Item[] items = { }; public Animal[] animals = { }; public string[] tags = { }; }
 }
 
 namespace Valvivex.Tests
@@ -17,7 +17,7 @@ namespace Valvivex.Tests
 	{
 		public static readonly string Dir = SchemaFolder.Write(
 			("package.json", """{"package": {"name": "game"}}"""),
-			("Game.json", """{"message": {"name": "Game", "fields": [{"name": "version", "tag": 1}, {"name": "title", "tag": 2}, {"name": "settings", "type": "Embedded", "table": "Settings", "contract": "Required", "tag": 3}], "database": [{"name": "items", "table": "Item", "tag": 4}, {"name": "animals", "table": "Animal", "tag": 5}]}}"""),
+			("Game.json", """{"message": {"name": "Game", "fields": [{"name": "version", "tag": 1}, {"name": "title", "tag": 2}, {"name": "settings", "type": "Embedded", "table": "Settings", "contract": "Required", "tag": 3}, {"name": "tags", "contract": "Repeated", "tag": 6}], "database": [{"name": "items", "table": "Item", "tag": 4}, {"name": "animals", "table": "Animal", "tag": 5}]}}"""),
 			("Settings.json", """{"message": {"name": "Settings", "fields": [{"name": "volume", "type": "Int32", "tag": 1}]}}"""),
 			("Item.json", """{"message": {"name": "Item", "fields": [{"name": "id", "tag": 1}, {"name": "name", "tag": 2}, {"name": "count", "type": "Int32", "tag": 3}, {"name": "kind", "type": "Embedded", "table": "Kind", "tag": 4}, {"name": "extra", "type": "ExtensionDictionary", "tag": 5}, {"name": "parent", "type": "Reference", "table": "Item", "tag": 6}]}}"""),
 			("Kind.json", """{"enumeration": {"name": "Kind", "values": [{"name": "Small", "tag": 0}, {"name": "Big", "tag": 1}], "defaultValue": "Small"}}"""),

@@ -34,7 +34,7 @@ namespace Valvivex.Tests
 			string dir = Directory.CreateTempSubdirectory("valvivex").FullName;
 			var game = new Game { version = "3", title = "Quest", settings = new Settings { volume = 7 },
 				items = new[] { new Item { id = "a", name = "Axe", count = 2, kind = Kind.Big }, new Item { id = "b", name = "Bow", parent_id = "a" } },
-				animals = new[] { new Animal { id = "rex", name = "Rex" } } };
+				animals = new[] { new Animal { id = "rex", name = "Rex" } }, tags = new[] { "x", "y" } };
 
 			Bridge(dir).WriteAll(game);
 
@@ -42,9 +42,22 @@ namespace Valvivex.Tests
 			Assert.Contains("\"volume\": 7", File.ReadAllText(Path.Combine(dir, "settings.json")));
 			Assert.Contains("\"kind\": \"Big\"", File.ReadAllText(Path.Combine(dir, "items", "a.json")));
 			Game read = Bridge(dir).ReadAll<Game>();
-			Assert.Equal(("3", "Quest", 7), (read.version, read.title, read.settings.volume));
+			Assert.Equal(new[] { "x", "y" }, Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(Path.Combine(dir, "tags.json"))).Select(t => (string)t));
+			Assert.Equal(("3", "Quest", 7, "x,y"), (read.version, read.title, read.settings.volume, string.Join(",", read.tags)));
 			Assert.Equal(Newtonsoft.Json.JsonConvert.SerializeObject(game.items), Newtonsoft.Json.JsonConvert.SerializeObject(read.items));
 			Assert.Empty(errors.Concat(warnings));
+		}
+
+		[Fact]
+		public void MissingTagsFileGivesEmptyTagsAndIsCreated()
+		{
+			string dir = SchemaFolder.Write(("root.json", """{"version": "1"}"""));
+
+			Bridge(dir).ReadAll<Game>();
+			Game game = Bridge(dir).ReadAll<Game>();
+
+			Assert.Empty(game.tags);
+			Assert.Single(warnings, w => w.StartsWith("No json file found for") && w.EndsWith("tags.json"));
 		}
 
 		[Fact]

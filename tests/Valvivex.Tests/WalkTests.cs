@@ -65,7 +65,7 @@ public class WalkTests
 		Assert.Equal(new[] { "settings", "volume" }, schema.GetElementStack(root, "settings.volume").Select(f => f.name));
 		Assert.Equal("Invalid path 'settings.loudness' - couldn't find loudness in Settings",
 			Assert.Throws<Exception>(() => schema.GetElementStack(root, "settings.loudness")).Message);
-		Assert.Equal(new[] { "version", "title", "settings.volume", "items", "animals" },
+		Assert.Equal(new[] { "version", "title", "settings.volume", "tags", "items", "animals" },
 			schema.WalkEmbedded(root).Select(stack => string.Join(".", stack.Select(f => f.name))));
 	}
 

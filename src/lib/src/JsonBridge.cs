@@ -151,6 +151,7 @@ namespace valvivex
 				    if (onError != null && tableName != "root") onError("Failed to find table for " + tableName); // the root values have no table
 					return value;
 				}
+				if (tableField.tableMessage == null) return value; // a repeated scalar root field is written as it is
 
 				FieldElement extensionsField = GetExtensionsField(tableField.tableMessage);
 
@@ -336,8 +337,8 @@ namespace valvivex
 					if (subFileInfo != null) {
 						string path = Path.Combine (RootPath, subFile.name + ".json");
 						if (!File.Exists (path)) {
-							File.WriteAllText (path, "{}"); // Create file
-							object subInstance = Activator.CreateInstance (subFileInfo.FieldType);// Empty config
+							File.WriteAllText (path, subFileInfo.FieldType.IsArray ? "[]" : "{}"); // Create file
+							object subInstance = subFileInfo.FieldType.IsArray ? Array.CreateInstance (subFileInfo.FieldType.GetElementType (), 0) : Activator.CreateInstance (subFileInfo.FieldType);// Empty config
 							if(onWarn != null) onWarn("No json file found for " + path);
 							subFileInfo.SetValue (config, subInstance);
 							yep = true;
