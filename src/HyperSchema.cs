@@ -66,9 +66,9 @@ namespace valvivex {
     }
 
     bool ShouldFullReload(IEnumerable<string> schemaPaths) {
-      long cacheLatestLastWrite = 0;
-      long schemaLatestLastWrite = 0;
       foreach (string schemaPath in schemaPaths) {
+        long cacheLatestLastWrite = 0;
+        long schemaLatestLastWrite = 0;
         if (Directory.Exists(schemaPath)) {
           string[] schemaFiles = Directory.GetFiles(schemaPath, "*.json");
           foreach (var schemaFile in schemaFiles) {

@@ -31,7 +31,7 @@ namespace valvivex {
         }
 
         public static string StripComments(string text) {
-          text = Regex.Replace(text, @"//.*?(\r|\n)", "\n");
+          text = Regex.Replace(text, @"//.*?(\r|\n|$)", "\n");
           text = Regex.Replace(text, @"/\*.*?\*/", string.Empty, RegexOptions.Singleline);
           return text.Trim();
         }

@@ -369,7 +369,7 @@ namespace valvivex {
         {
             get
             {
-                return referenceInRoot().tableMessage.GetPrimaryKey().scalaType;
+                return (referenceInRoot() ?? this).tableMessage.GetPrimaryKey().scalaType;
             }
         }
         
@@ -398,7 +398,7 @@ namespace valvivex {
                     case FieldType.Enumeration:
                         return "ENUM";
                     case FieldType.Reference:
-                        return referenceInRoot().tableMessage.GetPrimaryKey().scalaWireFieldType;
+                        return (referenceInRoot() ?? this).tableMessage.GetPrimaryKey().scalaWireFieldType;
                     case FieldType.Embedded:
                         return "MESSAGE";
                     case FieldType.Colour:
@@ -563,7 +563,7 @@ namespace valvivex {
                     case FieldType.Boolean:
                         return "false";
                     case FieldType.Reference:
-                        return referenceInRoot().tableMessage.GetPrimaryKey().scalaTypeDefaultValue; 
+                        return (referenceInRoot() ?? this).tableMessage.GetPrimaryKey().scalaTypeDefaultValue; 
                     default:
                         return "null";
                 }
@@ -693,7 +693,7 @@ namespace valvivex {
                 if (result.GetGenericTypeDefinition() == typeof(Nullable<>)) // Nullable<bool>, for example
                     result = Nullable.GetUnderlyingType(result);
                 else // e.g. a List<sometype>
-                    result = result.GetElementType();
+                    result = result.GetGenericArguments()[0];
             }
             return result;
         }

@@ -4,6 +4,8 @@ namespace Valvivex.Tests;
 
 public class SchemaTests
 {
+	public class Bag { public List<int> counts; }
+
 	static string Problems(params (string path, string text)[] files)
 	{
 		return Assert.Throws<Exception>(() => HyperSchema.Load(SchemaFolder.Write(files))).Message;
@@ -69,6 +71,17 @@ public class SchemaTests
 
 		File.SetLastWriteTime(itemFile, DateTime.Now.AddHours(1));
 		Assert.Equal("title", HyperSchema.Load(dir, cacheDir).GetSchemaByPackage("shop").GetMessage("Item", "shop").fields[1].name);
+
+		// a later folder's stale cache is found while an earlier folder's cache is newer than any schema file
+		string other = SchemaFolder.WriteInto(Path.Combine(Directory.CreateTempSubdirectory("valvivex").FullName, "other"),
+			("package.json", """{"package": {"name": "other"}}"""),
+			("Other.json", """{"message": {"name": "Other", "fields": [{"name": "version", "tag": 1}], "database": [{"name": "things", "table": "Thing", "tag": 2}]}}"""),
+			("Thing.json", """{"message": {"name": "Thing", "fields": [{"name": "id", "tag": 1}]}}"""));
+		HyperSchema.Load(new[] { dir, other }, cacheDir);
+		File.SetLastWriteTime(Path.Combine(cacheDir, "shop.json"), DateTime.Now.AddHours(3));
+		SchemaFolder.WriteInto(other, ("Thing.json", """{"message": {"name": "Thing", "fields": [{"name": "id", "tag": 1}, {"name": "label", "tag": 2}]}}"""));
+		File.SetLastWriteTime(Path.Combine(other, "Thing.json"), DateTime.Now.AddHours(2));
+		Assert.Equal(2, HyperSchema.Load(new[] { dir, other }, cacheDir).GetSchemaByPackage("other").GetMessage("Thing", "other").fields.Length);
 	}
 
 	[Fact]
@@ -81,6 +94,7 @@ public class SchemaTests
 		Assert.Equal(typeof(game.Item), item.type);
 		Assert.Equal(typeof(game.Item).GetField("parent_id"), item.fields[5].field);
 		Assert.Equal(typeof(game.Kind), hyper.GetType("Kind", "game").type);
+		Assert.Equal(3, new FieldElement { field = typeof(Bag).GetField("counts") }.csConvert("3"));
 
 		HyperSchema unbound = HyperSchema.Load(LoadTests.ShopSchema());
 		Assert.Equal("shop.Colour", Assert.Throws<MissingMemberException>(() => unbound.ResolveTypes(null, true)).Message);
