@@ -185,7 +185,6 @@ namespace valvivex {
         }
       }
 
-      string table = null;
       string tablePackage = null;
       if (fieldType == FieldType.Embedded && t.IndexOf(".") > 0) {
         Match compoundType = Regex.Match(t, @"^(.+?)\.(\w+[\w\d]*)$");

@@ -624,7 +624,7 @@ namespace valvivex {
         {
             get
             {
-                return tableType == null || (object)tableType.schema != (object)Parent.schema;
+                return tableType == null || tableType.schema != Parent.schema;
             }
         }
 

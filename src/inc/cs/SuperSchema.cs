@@ -752,7 +752,6 @@ namespace valvivex
 			                       && m.table == embField.table);
 			if(field == null)
 			{
-				field = embField;
 				var oldField = message.fields;
 				Array.Resize(ref oldField, message.fields.Length + 1);
 				field = oldField[message.fields.Length] = embField;
@@ -872,14 +871,9 @@ namespace valvivex
 		{
 			if(type == typeof(string))
 				return string.Empty;
-			object obj = null;
+			object obj = Activator.CreateInstance(type);
 
-			if(obj == null)
-			{
-				obj = Activator.CreateInstance(type);
-
-				PopulateDefault(obj, message);
-			}
+			PopulateDefault(obj, message);
 
 			return obj;
 		}

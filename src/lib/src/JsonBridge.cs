@@ -304,9 +304,8 @@ namespace valvivex
 		        }
 		        if (values.Count > 0)
 		        {
-		            int count = values.Count;
-		            object[] array = (object[]) Array.CreateInstance(tableType, count);
-		            for (int i = count - 1; i >= 0; i--)
+		            object[] array = (object[]) Array.CreateInstance(tableType, values.Count);
+		            for (int i = values.Count - 1; i >= 0; i--)
 		            {
 		                array[i] = values[i];
 		            }
@@ -375,7 +374,7 @@ namespace valvivex
 						if(onWarn != null) onWarn("Root directory field without C# field: " + table.name);
 						continue;
 					}
-					var tableArray = new ArrayList((ICollection)(tableField.GetValue (config) as IList));
+					var tableArray = new ArrayList(tableField.GetValue (config) as IList);
 					string dir = Path.Combine (RootPath, table.name);
 
 					Type rowType = tableField.FieldType.GetElementType ();
@@ -518,7 +517,7 @@ namespace valvivex
 			
 			public object ReadAll(Type configType)
 			{
-				object config = (object)Activator.CreateInstance (configType);
+				object config = Activator.CreateInstance (configType);
 				ReadAllInto (configType, config);
 				return config;
 			}
