@@ -267,8 +267,8 @@ namespace valvivex {
       }
     }
 
-    private void SaveCombined(string schemaFileBasename, List<TopLevelElement> elements) {
-      using (var schemaFileWriter = new StreamWriter(schemaFileBasename, false, new UTF8Encoding(false))) {
+    private void SaveCombined(string schemaFilePath, List<TopLevelElement> elements) {
+      using (var schemaFileWriter = new StreamWriter(schemaFilePath, false, new UTF8Encoding(false))) {
         using (var schemaWriter = new JsonWriter(schemaFileWriter, new JsonWriterSettings { PrintDefaults = false })) {
           schemaWriter.Write(elements);
         }
@@ -302,8 +302,8 @@ namespace valvivex {
         }
       }
 
-      foreach (var kvp in types.Values) {
-        MessageElement message = kvp as MessageElement;
+      foreach (var typeElement in types.Values) {
+        MessageElement message = typeElement as MessageElement;
         if (message != null) {
           foreach (var field in message.GetAllFields(null)) {
             ResolveFieldType(message, field, throwOnError);

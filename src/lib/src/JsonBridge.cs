@@ -144,8 +144,8 @@ namespace valvivex
 
 			private object InlineExtensions(string tableName, object value)
 			{
-				MessageElement m_Root = schema.GetRootMessage();
-				FieldElement tableField = Array.Find(m_Root.fields, field => field.name == tableName);
+				MessageElement rootMessage = schema.GetRootMessage();
+				FieldElement tableField = Array.Find(rootMessage.fields, field => field.name == tableName);
 				if (tableField == null)
 				{
 				    if (onError != null && tableName != "root") onError("Failed to find table for " + tableName); // the root values have no table
@@ -329,7 +329,7 @@ namespace valvivex
 					if(onWarn != null) onWarn("Null config object found");
 					return false;
 				}
-				bool yep = false;
+				bool loaded = false;
 				foreach (FieldElement subFile in schema.GetRootObjectFields()) {
 
 					FieldInfo subFileInfo = configType.GetField (subFile.name);
@@ -340,7 +340,7 @@ namespace valvivex
 							object subInstance = subFileInfo.FieldType.IsArray ? Array.CreateInstance (subFileInfo.FieldType.GetElementType (), 0) : Activator.CreateInstance (subFileInfo.FieldType);// Empty config
 							if(onWarn != null) onWarn("No json file found for " + path);
 							subFileInfo.SetValue (config, subInstance);
-							yep = true;
+							loaded = true;
 
 						}
 						else if (!newerThan.HasValue || (new FileInfo(path).LastWriteTime > newerThan.Value)) 
@@ -349,7 +349,7 @@ namespace valvivex
 								var json = File.ReadAllText (path);
 							object value = ValvivexJson.Deserialize (json, subFileInfo.FieldType,true);
 								subFileInfo.SetValue (config, value);
-								yep = true;
+								loaded = true;
 							} catch (Exception ex) {
 								throw new Exception ("Failed to load " + path, ex);
 							}
@@ -358,7 +358,7 @@ namespace valvivex
 						if(onWarn != null) onWarn("Failed to find root config field named " + subFile.name);
 					}
 				}
-				return yep;
+				return loaded;
 			}
 
 			bool ReadDatabaseFields(object config, DateTime? newerThan)
@@ -367,7 +367,7 @@ namespace valvivex
 					if(onWarn != null) onWarn("Null config object found");
 					return false;
 				}
-				bool yep = false;
+				bool loaded = false;
 				foreach (FieldElement table in schema.GetRootDirectoryFields()) {
 					FieldInfo tableField = table.field;
 					if (tableField == null) {
@@ -488,7 +488,7 @@ namespace valvivex
 									interceptor.JsonBridge_PostReadYaml(table.name, primaryKey.ToString(), value);
 								}
 
-								yep = true;
+								loaded = true;
 							} catch (Exception ex) {
 								string err = "Failed to load " + path + " rowType = " + rowType + " rowJson = " + rowJson;
 								if (onError != null)
@@ -512,7 +512,7 @@ namespace valvivex
 					tableField.SetValue (config, array);
 				}
 				
-				return yep;
+				return loaded;
 			}
 			
 			public object ReadAll(Type configType)
@@ -524,21 +524,21 @@ namespace valvivex
 			
 			bool ReadAllInto(Type configType, object config, DateTime? newerThan = null)
 			{
-			    var yep = false;
+			    var loaded = false;
 			    if (PopulateRootConfig(config, newerThan))
 			    {
-			        yep = true;
+			        loaded = true;
 			    }
 
 				if(ReadDatabaseFields(config, newerThan)) {
-					yep = true;
+					loaded = true;
 				}
 
 				if(ReadRootObjectFields(configType, config, newerThan)) {
-					yep = true;
+					loaded = true;
 				}
 
-				return yep;
+				return loaded;
 			}			
 		}
 }
