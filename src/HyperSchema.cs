@@ -327,7 +327,7 @@ namespace valvivex {
         return;
       }
       if (field.type == FieldType.Reference) {
-        field.field = type.GetField(field.name + "_id");
+        field.field = type.GetField(field.name + FieldElement.REFERENCE_SUFFIX);
       }
       if (field.field == null) {
         field.field = type.GetField(field.name);
